@@ -1,0 +1,31 @@
+using FensaTra.SDK.Modules.Agent;
+using FensaTra.SDK.Services;
+using FensaTra.SDK.Setup;
+
+namespace torrelio.Agents.Sdk.Common.Base {
+    public static class BaseToken {
+        private static string token = string.Empty;
+        private static readonly object Instancelock = new object();
+        private static string ConsultAgentToken() {
+            var settingsResult = new SettingsFileService().ReadFromFile<SDKAgentAuthSettings>();
+            if(settingsResult.IsFailure) {
+                AgentSDK.Log.Error(settingsResult.Failure,
+                    $"An error occurred while trying to read SDK Agent Auth Settings file.");
+                return string.Empty;
+            }
+
+            return settingsResult.Success?.AgentToken;
+        }
+
+        public static string GetAgentToken() {
+            if (!string.IsNullOrEmpty(token))
+                return token;
+            lock(Instancelock) {
+                if (string.IsNullOrEmpty(token)) {
+                    token = ConsultAgentToken();
+                }
+            }
+            return token;
+        }
+    }
+}

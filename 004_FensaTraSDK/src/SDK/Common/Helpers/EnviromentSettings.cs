@@ -1,0 +1,123 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Runtime.InteropServices;
+using FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper;
+using FensaTra.SDK.Setup;
+
+namespace FensaTra.SDK.Common.Helpers {
+    public abstract class EnviromentSettings {
+        private static EnviromentSettings _instance = null;
+        private static object _padlock = new object();
+        
+        public static EnviromentSettings Instance {
+            get {
+                lock (_padlock) {
+                    if (_instance is null) {
+                        if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) {
+                            _instance = new WindowsEnviromentSettingsHelper();
+                        } else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) {
+                            _instance = new LinuxEnviromentSettingsHelper();
+                        } else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX)) {
+                            throw new PlatformNotSupportedException(message: "OSPlatform.OSX is not supported.");
+                        } else {
+                            throw new PlatformNotSupportedException(message: "Unknown OSPlatform, OSDescription: " + RuntimeInformation.OSDescription);
+                        }
+
+                        return _instance;
+                    }
+
+                    return _instance;
+                }
+            }
+        }
+
+        public abstract Guid GetMachineId();
+
+        public abstract string GetSerialNumber();
+
+
+        public virtual string GetDisk() {
+            double totalSize = 0;
+            try {
+                foreach (var driveInfo in DriveInfo.GetDrives()) {
+                    if (driveInfo.RootDirectory.Name.Equals(Path.GetPathRoot(AppDomain.CurrentDomain.BaseDirectory))) {
+                        totalSize = Convert.ToInt64(driveInfo.TotalSize);
+                        break;
+                    }
+                }
+
+                var totalGigabytes =
+                    Math.Round(totalSize / 1024f / 1024f / 1024f);
+                return $"{totalGigabytes} GB";
+            } catch (Exception exception) {
+                AgentSDK.Log.Error(exception, "Failed to retrieve the total size of disk in use");
+                return "Unknown";
+            }
+        }
+
+        public abstract string GetRamMemory();
+
+
+        public abstract string GetRamMemoryInUse();
+
+        public virtual string GetDiskInUse() {
+            double totalSize = 0;
+            double availableSize = 0;
+            try {
+                foreach (var driveInfo in DriveInfo.GetDrives()) {
+                    if (driveInfo.RootDirectory.Name.Equals(Path.GetPathRoot(AppDomain.CurrentDomain.BaseDirectory))) {
+                        totalSize = Convert.ToInt64(driveInfo.TotalSize);
+                        availableSize = Convert.ToInt64(driveInfo.TotalFreeSpace);
+                        break;
+                    }
+                }
+
+                var memoryPercentageInGigabytes =
+                    Math.Round((totalSize - availableSize) / 1024f / 1024f / 1024f);
+                return $"{memoryPercentageInGigabytes} GB";
+            } catch (Exception exception) {
+                AgentSDK.Log.Error(exception, "Failed to retrieve the amount of disk in use");
+                return "Unknown";
+            }
+        }
+
+        public virtual int GetProcessId() {
+            try {
+                return global::System.Diagnostics.Process.GetCurrentProcess().Id;
+            } catch (Exception exception) {
+                AgentSDK.Log.Error(exception, "Failed to retrieve the current process ID.");
+                return 0;
+            }
+        }
+
+        public abstract string GetCPUInUse();
+
+        public abstract string GetProcessor();
+
+        public virtual System.Collections.Generic.List<IPAddress> GetIpAddress() {
+            try {
+                var IpAddress = NetworkAdaptersHelper.NetworkAdapter.IPAddress;
+
+                return IpAddress;
+            } catch (Exception exception) {
+                AgentSDK.Log.Error(exception, "Failed to retrieve the network IP address.");
+                return new System.Collections.Generic.List<IPAddress>();
+            }
+        }
+
+        public virtual System.Collections.Generic.List<string> GetMacAddress() {
+            try {
+                var macAddress = NetworkAdaptersHelper.NetworkAdapter.MacAddress;
+
+                return macAddress;
+            } catch (Exception exception) {
+                AgentSDK.Log.Error(exception, "Failed to retrieve the mac address.");
+                return new System.Collections.Generic.List<string>();
+            }
+        }
+
+        public virtual string GetOSName() => Environment.OSVersion.VersionString;
+
+    }
+}

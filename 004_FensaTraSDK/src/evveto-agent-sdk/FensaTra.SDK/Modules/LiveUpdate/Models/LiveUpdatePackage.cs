@@ -1,0 +1,7 @@
+namespace FensaTra.SDK.Modules.LiveUpdate.Models;
+
+public class LiveUpdatePackageInfo
+{
+    public string PackageName { get; set; }
+    public string PackageVersion { get; set; }
+}

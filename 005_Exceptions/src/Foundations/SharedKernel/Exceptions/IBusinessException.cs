@@ -1,0 +1,7 @@
+namespace torrelio.SharedKernel.Exceptions
+{
+	public interface IBusinessException
+	{
+		string GetErrorCode();
+	}
+}

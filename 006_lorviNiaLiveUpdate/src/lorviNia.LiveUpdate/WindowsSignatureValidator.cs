@@ -1,0 +1,87 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
+using System.Security.Cryptography;
+using Vanara.Extensions;
+using Vanara.InteropServices;
+using Vanara.PInvoke;
+using static Vanara.PInvoke.WinTrust;
+
+namespace lorviNia.LiveUpdate
+{
+    [SupportedOSPlatform("windows")]
+    public class WindowsSignatureValidator
+    {
+        public static bool IsDigitallySigned(string filePath, out string errorMessage)
+        {
+            var fileInfo = new WINTRUST_FILE_INFO
+            {
+                cbStruct = (uint)Marshal.SizeOf<WINTRUST_FILE_INFO>(),
+                pcwszFilePath = new StrPtrUni(filePath),
+                hFile = HFILE.NULL,
+                pgKnownSubject = IntPtr.Zero
+            };
+
+            var  trustData = new WINTRUST_DATA
+            {
+                pPolicyCallbackData = IntPtr.Zero,
+                pSIPCallbackData = IntPtr.Zero,
+                dwUIChoice = WTD_UI.WTD_UI_NONE,
+                fdwRevocationChecks = WTD_REVOKE.WTD_REVOKE_NONE,
+                dwStateAction = WTD_STATEACTION.WTD_STATEACTION_VERIFY,
+                hWVTStateData = HANDLE.NULL,
+                dwUIContext = WTD_UICONTEXT.WTD_UICONTEXT_EXECUTE,
+                pFile = fileInfo,
+            };
+
+            var voidPtr = trustData.MarshalToPtr(Marshal.AllocHGlobal, out var cb);
+
+            var result = WinVerifyTrust(HWND.NULL, WINTRUST_ACTION_GENERIC_VERIFY_V2, voidPtr);
+            var retVer = ParseVerifyTrustResult(result, out errorMessage);
+
+            trustData.dwStateAction = WTD_STATEACTION.WTD_STATEACTION_CLOSE;
+            voidPtr = trustData.MarshalToPtr(Marshal.AllocHGlobal, out _);
+            WinVerifyTrust(HWND.NULL, WINTRUST_ACTION_GENERIC_VERIFY_V2, voidPtr);
+
+            return retVer;
+        }
+
+        private static bool ParseVerifyTrustResult(Win32Error lStatus, out string errorMessage)
+        {
+            string GetNoSignatureError(HRESULT h)
+            {
+                return (int)h switch
+                {
+                    -2146762751 or -2146762749 or -2146762496 => "The file is not signed.",
+                    _ => "TRUST_E_NOSIGNATURE - An unknown error occurred trying to verify the signature of the file.",
+                };
+            }
+
+            if (lStatus.Succeeded)
+            {
+                errorMessage = "The file is signed and the signature was verified.\n";
+                return true;
+            }
+
+            var win32ErrorMessage = lStatus.ToString();
+
+            if (!string.IsNullOrWhiteSpace(win32ErrorMessage))
+            {
+                errorMessage = win32ErrorMessage;
+                return false;
+            }
+
+            string s = (int)lStatus.ToHRESULT() switch
+            {
+                -2146762748 /*0x800B0004*/ => "The signature is present, but not trusted.",
+                -2146869232 /*0x80096010*/ => "The signature is present, but invalid.",
+                -2146762496 /* 0x800B0100 */ => GetNoSignatureError(lStatus.ToHRESULT()),
+                -2146762479 /*0x800B0111*/ => "The signature is present, but specifically disallowed.",
+                -2146885594 /* 0x80092026 */ => "CRYPT_E_SECURITY_SETTINGS - The hash representing the subject or the publisher wasn't explicitly trusted by the admin and admin policy has disabled user trust. No signature, publisher or timestamp errors.",
+                _ => $"Error is: {lStatus}",
+            };
+            errorMessage = s;
+            return false;
+        }
+    }
+}
