@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-using torrelioSmart.DCA.Domain.Commons;
+using Paths = lorviNia.Security.AppDataHelper;
 
 internal class Program
 {

@@ -1,8 +1,8 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-using torrelioSmart.DCA.Domain.Commons;
-using torrelioSmart.DCA.Infra.Helper;
+using Paths = lorviNia.Security.AppDataHelper;
+using lorviNia.Security;
 
 const string ProxySettingsSection = "ProxySettings";
 

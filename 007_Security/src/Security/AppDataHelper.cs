@@ -18,6 +18,8 @@ namespace lorviNia.Security
 
         public static string EncryptionKeysPath => Path.Combine(SharedSettingsFolder!, "data");
 
+        public static string AppSettings => Path.Combine(SharedSettingsFolder!, "appsettings.json");
+
         public static string? GetAppDatakey()
         {
             string result = string.Empty;
