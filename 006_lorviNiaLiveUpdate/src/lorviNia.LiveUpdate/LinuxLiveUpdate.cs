@@ -34,7 +34,7 @@ namespace lorviNia.LiveUpdate
                 var scriptFile = Path.Combine(packageFolder, "torrelio-package.sh");
                 File.Delete(scriptFile);
                 
-                using var p = Process.Start("gpg", new[] { "--no-default-keyring", "-f", GPG_KEY, "--output", scriptFile, "--decrypt", signatureFile });
+                using var p = Process.Start("gpg", new[] { "--no-default-keyring", "--keyring", GPG_KEY, "--output", scriptFile, "--decrypt", signatureFile });
                 p.WaitForExit();
                 if (p.ExitCode != 0)
                 {
