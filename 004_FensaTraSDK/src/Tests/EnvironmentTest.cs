@@ -59,13 +59,13 @@ public class EnvironmentTest
 
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
-            (string strWmi, List<string> fromWmi) = TestEnvironmentSettingsInternal(new EnviromentSettingsHelper.WindowsEnvironmentSettingsHelper());
+            (string strWmi, List<string> fromWmi) = TestEnvironmentSettingsInternal(new FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper.WindowsEnvironmentSettingsHelper());
             if (fromWmi.Count == 0)
             {
                 Console.WriteLine("Windows WMI Environment Settings test failed.");
             }
 
-            (string strWinNative, List<string> fromWinNative) = TestEnvironmentSettingsInternal(new EnviromentSettingsHelper.WindowsNativeEnvironmentSettingsHelper());
+            (string strWinNative, List<string> fromWinNative) = TestEnvironmentSettingsInternal(new FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper.WindowsNativeEnvironmentSettingsHelper());
             if (fromWinNative.Count == 0)
             {
                 Console.WriteLine("Windows Native Environment Settings test failed.");

@@ -1,11 +1,9 @@
 using System.Net.Http;
 using FensaTra.SDK.Agent;
-using FensaTra.SDK.Common.Base.Json;
 using FensaTra.SDK.Common.WebSocket;
 using FensaTra.SDK.Modules.Agent.Services;
 using FensaTra.SDK.Modules.Event;
 using FensaTra.SDK.Modules.Event.Buffer;
-using FensaTra.SDK.Modules.Exceptions;
 using FensaTra.SDK.Modules.LiveUpdate.Services;
 using FensaTra.SDK.Modules.Logs;
 using FensaTra.SDK.Modules.RemoteSettings;

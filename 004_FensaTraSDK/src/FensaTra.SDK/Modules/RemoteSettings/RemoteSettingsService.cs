@@ -21,14 +21,14 @@ internal class RemoteSettingsService
     private readonly ServerApi _serverApi;
     private readonly SettingsFileService _settingsFileService;
     private readonly LogService _logService;
-    private readonly Agent.SDKConfigurator _configurator;
+    private readonly FensaTra.SDK.Agent.SDKConfigurator _configurator;
     public event EventHandler AgentWasRemoved;
 
     /// <summary>
     /// Represents a service that handles remote settings.
     /// </summary>
     public RemoteSettingsService(ServerApi serverApi, SettingsFileService settingsFileService,
-        LogService logService, Agent.SDKConfigurator configurator,
+        LogService logService, FensaTra.SDK.Agent.SDKConfigurator configurator,
         WebSocketConfigurator webSocketConfigurator, SettingsFileService fileService)
     {
         _serverApi = serverApi;

@@ -3,23 +3,28 @@ using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
 using FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper;
+using FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper.ProcessHelper;
 using FensaTra.SDK.Setup;
+using torrelio.SharedKernel.Exceptions;
+using torrelioSmart.DesignPatterns.Results;
 
 namespace FensaTra.SDK.Common.Helpers {
-    public abstract class EnviromentSettings {
-        private static EnviromentSettings _instance = null;
+    public abstract class EnvironmentSettings {
+        private static EnvironmentSettings _instance = null;
         private static object _padlock = new object();
         
-        public static EnviromentSettings Instance {
+        public static EnvironmentSettings Instance {
             get {
                 lock (_padlock) {
                     if (_instance is null) {
                         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) {
-                            _instance = new WindowsEnviromentSettingsHelper();
+                            _instance = WindowsEnvironmentSettingsHelper.IsWMIWorking()
+                                ? new WindowsEnvironmentSettingsHelper()
+                                : new WindowsNativeEnvironmentSettingsHelper();
                         } else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) {
-                            _instance = new LinuxEnviromentSettingsHelper();
+                            _instance = new LinuxEnvironmentSettingsHelper();
                         } else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX)) {
-                            throw new PlatformNotSupportedException(message: "OSPlatform.OSX is not supported.");
+                            _instance = new MacEnvironmentSettingsHelper();
                         } else {
                             throw new PlatformNotSupportedException(message: "Unknown OSPlatform, OSDescription: " + RuntimeInformation.OSDescription);
                         }
@@ -118,6 +123,15 @@ namespace FensaTra.SDK.Common.Helpers {
         }
 
         public virtual string GetOSName() => Environment.OSVersion.VersionString;
+
+        // service control is done through the only process helper there is, LinuxProcessHelper
+        private static readonly IProcessCommands _processCommands = new LinuxProcessHelper();
+
+        public Result<BusinessException, Unit> RestartService(string serviceName) => _processCommands.RestartService(serviceName);
+
+        public Result<BusinessException, Unit> StartService(string serviceName) => _processCommands.StartService(serviceName);
+
+        public Result<BusinessException, Unit> StopService(string serviceName) => _processCommands.StopService(serviceName);
 
     }
 }

@@ -1,13 +1,13 @@
 using System.Net;
 using System.Threading.Tasks;
 using FensaTra.SDK.Agent;
-using torrelio.SharedKernel.Result;
+using torrelioSmart.DesignPatterns.Results;
 using FensaTra.SDK.Common.Base;
 using FensaTra.SDK.Common.Helpers;
 using FensaTra.SDK.Modules.Agent.Api.Options;
 using FensaTra.SDK.Modules.Agent.Services;
 using FensaTra.SDK.Setup;
-using ResultApi = torrelio.SharedKernel.Result.Result<FensaTra.SDK.Common.Helpers.ApiError, System.Net.Http.HttpResponseMessage>;
+using ResultApi = torrelioSmart.DesignPatterns.Results.Result<FensaTra.SDK.Common.Helpers.ApiError, System.Net.Http.HttpResponseMessage>;
 using System.Net.Http;
 using Microsoft.Extensions.Configuration;
 

@@ -5,7 +5,7 @@ using FensaTra.SDK.Common.WebSocket;
 using FensaTra.SDK.Modules.Agent.Api;
 using FensaTra.SDK.Setup;
 using torrelio.SharedKernel.Exceptions;
-using torrelio.SharedKernel.Result;
+using torrelioSmart.DesignPatterns.Results;
 
 namespace FensaTra.SDK.Modules.Agent.Listeners;
 

@@ -1,5 +1,5 @@
 using System;
-using torrelio.SharedKernel.Result;
+using torrelioSmart.DesignPatterns.Results;
 
 namespace FensaTra.SDK.Modules.Agent.Models;
 

@@ -1,6 +1,5 @@
 using torrelioSmart.DesignPatterns.Results;
 using FensaTra.SDK.Agent;
-using FensaTra.SDK.Agent.Models;
 using FensaTra.SDK.Common.Base.FileCache;
 using FensaTra.SDK.Common.Exceptions;
 using FensaTra.SDK.Common.Helpers;

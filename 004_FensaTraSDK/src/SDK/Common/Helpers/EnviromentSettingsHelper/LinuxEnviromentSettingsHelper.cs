@@ -7,7 +7,7 @@ using FensaTra.SDK.Setup;
 
 namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper
 {
-    public class LinuxEnviromentSettingsHelper : EnviromentSettings
+    public class LinuxEnviromentSettingsHelper : EnvironmentSettings
     {
         public override Guid GetMachineId()
         {

@@ -6,7 +6,7 @@ using FensaTra.SDK.Setup;
 
 namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper
 {
-    public class WindowsEnviromentSettingsHelper : EnviromentSettings
+    public class WindowsEnviromentSettingsHelper : EnvironmentSettings
     {
         public override Guid GetMachineId() {
             try {

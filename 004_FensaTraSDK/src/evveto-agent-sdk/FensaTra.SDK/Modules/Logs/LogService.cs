@@ -106,7 +106,7 @@ internal class LogService : Common.ISuspendable
           organizationId,
           MaximumDepth,
           MaximumStringLength,
-          Common.Base.TokenCache.AgentTokenCache.Token,
+          torrelio.Agents.Sdk.Common.Base.BaseToken.GetAgentToken(),
           moduleId);
         LoggerConfigurationFactory.WithSinkConsole(loggerConfiguration);
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using FensaTra.SDK.Common.Helpers;
 using FensaTra.SDK.Modules.Agent.Models;
-using FensaTra.SDK.Providers.EnvironmentProvider;
 
 namespace FensaTra.SDK.Modules.Agent.Api.Options;
 

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using FensaTra.SDK.Agent;
 using FensaTra.SDK.Common.Base;
 using FensaTra.SDK.Common.Helpers;
-using FensaTra.SDK.Common.Http;
 
 namespace FensaTra.SDK.Modules.RemoteSettings;
 

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using FensaTra.SDK.Modules.LiveUpdate.Models;
 using FensaTra.SDK.Setup;
 using torrelioSmart.DesignPatterns.Results;
-using FensaTra.SDK.Modules.LiveUpdate.Extensions;
 using FensaTra.SDK.Common.Helpers;
 using System.Linq;
 

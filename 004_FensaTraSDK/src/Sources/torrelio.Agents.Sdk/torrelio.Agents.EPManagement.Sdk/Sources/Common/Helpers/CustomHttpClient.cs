@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Configuration;
-using FensaTra.SDK.Common.Base.TokenCache;
+using torrelio.Agents.Sdk.Common.Base;
 using Serilog.Sinks.Http;
 using System;
 using System.IO;
@@ -27,7 +27,7 @@ namespace FensaTra.SDK.Common.Helpers
             content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
             using var httpClient = httpClientFactory.CreateClient();
-            httpClient.DefaultRequestHeaders.Add("agent-token", AgentTokenCache.Token);
+            httpClient.DefaultRequestHeaders.Add("agent-token", BaseToken.GetAgentToken());
             httpClient.DefaultRequestHeaders.Add("tenant", tenantName);
 
             return await httpClient.PostAsync(requestUri, content, cancellationToken);

@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Http.Connections.Client;
 using Microsoft.AspNetCore.SignalR.Client;
 using torrelio.Agents.Sdk.Common.WebSocket;
 using FensaTra.SDK.Agent;
-using FensaTra.SDK.Common.Base.TokenCache;
+using torrelio.Agents.Sdk.Common.Base;
 using FensaTra.SDK.Common.Helpers;
 using FensaTra.SDK.Setup;
 using Polly;
@@ -18,7 +18,7 @@ namespace FensaTra.SDK.Common.WebSocket
 
         public static WebSocketConfigurator UseSignalR(this WebSocketConfigurator webSocketConfigurator, SDKConfigurator configuration, Action<ListenerHelper> listenerHelperAction)
         {
-            var fullUrl = $"{configuration.SignalRUri}hub/agents?agentToken={AgentTokenCache.Token}";
+            var fullUrl = $"{configuration.SignalRUri}hub/agents?agentToken={BaseToken.GetAgentToken()}";
 
             webSocketConfigurator.SignalRConnection = new HubConnectionBuilder()
                 .WithUrl(fullUrl, HttpTransportType.WebSockets | HttpTransportType.LongPolling, options =>

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using FensaTra.SDK.Common.Exceptions;
 using torrelio.SharedKernel.Exceptions;
-using torrelio.SharedKernel.Result;
+using torrelioSmart.DesignPatterns.Results;
 using FensaTra.SDK.Setup;
 
 namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper.ProcessHelper

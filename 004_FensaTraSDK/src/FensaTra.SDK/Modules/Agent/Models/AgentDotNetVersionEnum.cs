@@ -1,0 +1,6 @@
+namespace FensaTra.SDK.Modules.Agent.Models;
+
+public enum AgentDotNetVersionEnum
+{
+    NetStandard20
+}

@@ -1,0 +1,9 @@
+namespace torrelio.Agents.Sdk.Modules.BootLogs.Models
+{
+   internal enum BootLoggerUsageStatus
+   {
+      NotInitialized,
+      Ready,
+      Disabled
+   }
+}
