@@ -22,7 +22,7 @@ public sealed class SigningKeys : IDisposable
     }
 }
 
-// Runs the example as a user would, inside a private mount namespace holding the systemd stand-ins and the fixtures.
+// Runs the example from its own output folder as a user would, inside a private mount namespace holding the systemd stand-ins and the fixtures.
 public class LinuxLiveUpdateTests : IClassFixture<SigningKeys>, IDisposable
 {
     private static readonly string Repository = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
@@ -75,7 +75,7 @@ public class LinuxLiveUpdateTests : IClassFixture<SigningKeys>, IDisposable
         {
             // the update's gpg gets a home of its own, as root's would be, without the signing keys
             var home = Directory.CreateDirectory(Path.Combine(_folder, "gnupg"));
-            return Run(home.FullName, Path.Combine(Repository, "stubs/systemd/private-root"), Root, "dotnet", Path.Combine(AppContext.BaseDirectory, "lorviNia.LiveUpdate.Example.dll"), package);
+            return Run(home.FullName, Path.Combine(Repository, "stubs/systemd/private-root"), Root, "dotnet", Path.Combine(Repository, "006_lorviNiaLiveUpdate/example", Path.GetRelativePath(Path.Combine(Repository, "tests"), AppContext.BaseDirectory), "lorviNia.LiveUpdate.Example.dll"), package);
         }
         finally { Environment.SetEnvironmentVariable("SYSTEMD_STANDIN_STATE", null); }
     }

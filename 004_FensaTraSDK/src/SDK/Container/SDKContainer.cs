@@ -38,6 +38,7 @@ namespace FensaTra.SDK
       {
          FileService = new SettingsFileService();
          ServerApi = new ServerApi( _options );
+         _options.SetHttpClientFactory( ServerApi.HttpClientFactoryOrInstance() );
          LogService = new LogService();
          EventBuffer = new EventBufferService( _options.WorkFolder );
          AgentService = new AgentService( _options, FileService, ServerApi );

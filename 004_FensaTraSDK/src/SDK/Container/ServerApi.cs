@@ -78,11 +78,11 @@ namespace FensaTra.SDK
          _httpClientFactory = httpClientFactory;
       }
 
-      private readonly IHttpClientFactory _httpClientFactory;
+      private IHttpClientFactory _httpClientFactory;
 
-      protected IHttpClientFactory HttpClientFactoryOrInstance()
+      internal IHttpClientFactory HttpClientFactoryOrInstance()
       {
-         return _httpClientFactory ?? DefaultHttpClient();
+         return _httpClientFactory ??= DefaultHttpClient();
       }
 
       private IHttpClientFactory DefaultHttpClient()

@@ -17,6 +17,13 @@ namespace torrelio.Agents.Sdk.Common.Base {
             return settingsResult.Success?.AgentToken;
         }
 
+        // a new registration replaces the token held
+        internal static void SetAgentToken(string agentToken) {
+            lock(Instancelock) {
+                token = agentToken;
+            }
+        }
+
         public static string GetAgentToken() {
             if (!string.IsNullOrEmpty(token))
                 return token;

@@ -35,6 +35,7 @@ internal class AgentService
             return result.Failure;
         }
 
+        var settings = result.Success;
         //If there's some setting is invalid or tenant has been modified, it does the process of registering the agent
         if (IsNewAgent(result.Success, options.OrganizationId, options.TenantName, _configurator.MachineId))
         {
@@ -42,8 +43,11 @@ internal class AgentService
             if (agentSettingsResult.IsFailure)
                 return agentSettingsResult.Failure;
 
+            settings = agentSettingsResult.Success;
             AgentSDK.Log.Information("New agent requested auth settings successfully.");
         }
+        _configurator.SetAgentToken(settings.AgentToken);
+        _configurator.SetModuleId(settings.ModuleId);
         return Unit.Successful;
     }
 
@@ -83,6 +87,7 @@ internal class AgentService
         };
 
         FileCacheManager.Set(settings, true);
+        torrelio.Agents.Sdk.Common.Base.BaseToken.SetAgentToken(settings.AgentToken);
         AgentSDK.Log.Debug("Agent authenticated successfully");
         return settings;
     }
