@@ -22,10 +22,13 @@ public sealed class SigningKeys : IDisposable
     }
 }
 
-// Runs the example from its own output folder as a user would, inside a private mount namespace holding the systemd stand-ins and the fixtures.
+// Runs the example as a user would, inside a private mount namespace holding the systemd stand-ins and the fixtures.
 public class LinuxLiveUpdateTests : IClassFixture<SigningKeys>, IDisposable
 {
-    private static readonly string Repository = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+    public static readonly string Repository = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+
+    // an example runs from its own output folder, with its own dependencies
+    public static string Example(string folder, string dll) => Path.Combine(Repository, folder, Path.GetRelativePath(Path.Combine(Repository, "tests"), AppContext.BaseDirectory), dll);
     private static string GnupgHome = "";
     private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
 
@@ -75,7 +78,7 @@ public class LinuxLiveUpdateTests : IClassFixture<SigningKeys>, IDisposable
         {
             // the update's gpg gets a home of its own, as root's would be, without the signing keys
             var home = Directory.CreateDirectory(Path.Combine(_folder, "gnupg"));
-            return Run(home.FullName, Path.Combine(Repository, "stubs/systemd/private-root"), Root, "dotnet", Path.Combine(Repository, "006_lorviNiaLiveUpdate/example", Path.GetRelativePath(Path.Combine(Repository, "tests"), AppContext.BaseDirectory), "lorviNia.LiveUpdate.Example.dll"), package);
+            return Run(home.FullName, Path.Combine(Repository, "stubs/systemd/private-root"), Root, "dotnet", Example("006_lorviNiaLiveUpdate/example", "lorviNia.LiveUpdate.Example.dll"), package);
         }
         finally { Environment.SetEnvironmentVariable("SYSTEMD_STANDIN_STATE", null); }
     }

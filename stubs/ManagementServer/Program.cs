@@ -121,4 +121,10 @@ class AgentsHub : Hub
         Console.WriteLine($"hub: agent connected {Context.GetHttpContext()?.Request.Query["agentToken"]}");
         return base.OnConnectedAsync();
     }
+
+    public override Task OnDisconnectedAsync(Exception? exception)
+    {
+        Console.WriteLine($"hub: agent disconnected {Context.GetHttpContext()?.Request.Query["agentToken"]}");
+        return base.OnDisconnectedAsync(exception);
+    }
 }
