@@ -56,7 +56,8 @@ public class AgentSdkCommandsTests : IDisposable
     {
         var token = await StartAsync();
         await SendAsync("AgentHasBeenRemoved");
-        _server.WaitFor("GET /v1/agentservices/settings", 5);
+        _server.WaitFor("{ListenerName} has been called");
+        Assert.Equal(2, _server.Requests("GET /v1/agentservices/settings").Length);
         Assert.DoesNotContain("hub: agent disconnected", _server.Output);
 
         await _server.OperatorAsync($"operator/agents/{token}/settings", new { removed = true });
