@@ -11,7 +11,7 @@ public class SecurityTests
     {
         var cipher = JsonNode.Parse(Convert.FromBase64String(encrypted))!;
         var value = (string)cipher[field]!;
-        cipher[field] = (value[0] == 'A' ? 'B' : 'A') + value[1..];
+        cipher[field] = (value[0] == '0' ? '1' : '0') + value[1..];
         return Convert.ToBase64String(Encoding.UTF8.GetBytes(cipher.ToJsonString()));
     }
 
