@@ -57,12 +57,13 @@ public class LinuxLiveUpdateTests : IClassFixture<SigningKeys>, IDisposable
         return path;
     }
 
-    private void SignedScript(string package, int exitCode = 0, string signer = "Torrelio", bool keyring = true)
+    // sign: false stores the script in a literal packet, with no signature
+    private void SignedScript(string package, int exitCode = 0, string signer = "Torrelio", bool keyring = true, int seconds = 0, bool sign = true)
     {
         var script = Path.Combine(_folder, "torrelio-package.sh");
-        File.WriteAllText(script, $"#!/bin/sh\necho \"$*|$http_proxy|$https_proxy\" > {ScriptOutput}\nexit {exitCode}\n");
+        File.WriteAllText(script, $"#!/bin/sh\nsleep {seconds}\necho \"$*|$http_proxy|$https_proxy\" > {ScriptOutput}\nexit {exitCode}\n");
         Directory.CreateDirectory(Path.Combine(Root, "etc/torrelio-packages", package));
-        Run(GnupgHome, "gpg", "--batch", "--yes", "--local-user", signer, "--output", Path.Combine(Root, "etc/torrelio-packages", package, "torrelio-package.sig"), "--sign", script);
+        Run(GnupgHome, "gpg", "--batch", "--yes", "--local-user", signer, "--output", Path.Combine(Root, "etc/torrelio-packages", package, "torrelio-package.sig"), sign ? "--sign" : "--store", script);
         if (keyring)
         {
             Directory.CreateDirectory(Path.Combine(Root, "usr/share/keyrings"));
@@ -117,13 +118,19 @@ public class LinuxLiveUpdateTests : IClassFixture<SigningKeys>, IDisposable
     }
 
     [Fact]
-    public void A_failing_script_a_foreign_signature_and_a_missing_keyring_are_reported()
+    public void A_failing_script_a_foreign_signature_an_unsigned_script_and_a_missing_keyring_are_reported()
     {
-        SignedScript("agent", exitCode: 3);
+        // an update that runs longer than ten seconds
+        SignedScript("agent", exitCode: 3, seconds: 11);
         Assert.Contains("Update script failed. Error code: 3", Update("agent").Output);
 
         SignedScript("agent", signer: "Other");
         Assert.Contains("torrelio-package.sh has a invalid signature", Update("agent").Output);
+
+        File.Delete(ScriptOutput);
+        SignedScript("agent", sign: false);
+        Assert.Contains("torrelio-package.sh has a invalid signature", Update("agent").Output);
+        Assert.False(File.Exists(ScriptOutput));
 
         File.Delete(Path.Combine(Root, "usr/share/keyrings/torrelio.public"));
         Assert.Contains("Can not verify torrelio-package.sh because the signing key is missing", Update("agent").Output);

@@ -34,9 +34,10 @@ namespace lorviNia.LiveUpdate
                 var scriptFile = Path.Combine(packageFolder, "torrelio-package.sh");
                 File.Delete(scriptFile);
                 
-                using var p = Process.Start("gpg", new[] { "--no-default-keyring", "--keyring", GPG_KEY, "--output", scriptFile, "--decrypt", signatureFile });
+                using var p = Process.Start(new ProcessStartInfo("gpg", new[] { "--no-default-keyring", "--keyring", GPG_KEY, "--status-fd", "1", "--output", scriptFile, "--decrypt", signatureFile }) { RedirectStandardOutput = true });
+                var status = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
-                if (p.ExitCode != 0)
+                if (p.ExitCode != 0 || !status.Contains("[GNUPG:] VALIDSIG "))
                 {
                     throw new Exception("torrelio-package.sh has a invalid signature");
                 }

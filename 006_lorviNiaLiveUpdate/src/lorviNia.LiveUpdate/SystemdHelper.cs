@@ -96,11 +96,13 @@ namespace lorviNia.LiveUpdate
 
         private static void WaitForUnitExit(string unitName)
         {
-            for (var i =0; i < 10; i++)
+            // with --remain-after-exit the unit stays active once its command has exited: wait until it no longer runs
+            while (true)
             { 
-                using var systemctl = Process.Start(SYSTEMCTL, $"is-active --quiet {unitName}");
+                using var systemctl = Process.Start(new ProcessStartInfo(SYSTEMCTL, $"show {unitName} -p SubState --value") { RedirectStandardOutput = true });
+                var subState = systemctl.StandardOutput.ReadToEnd().Trim();
                 systemctl.WaitForExit();
-                if (systemctl.ExitCode != 0)
+                if (systemctl.ExitCode != 0 || subState != "running")
                 {
                     break;
                 }
