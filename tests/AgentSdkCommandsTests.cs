@@ -138,6 +138,8 @@ public class AgentSdkCommandsTests : IDisposable
         _server.WaitFor("PUT /v1/agentservices/heartbeat");
         await SendAsync("AgentStart", "example-agent;reboot");
         _server.WaitFor("Unable to start service");
+        await SendAsync("AgentStart", "");
+        _server.WaitFor("Too few arguments.");
         await SendAsync("AgentStart", "example-agent");
         await SendAsync("AgentStop", "example-agent");
         _server.WaitFor("PUT /v1/agentservices/notify-to-start", 60);

@@ -91,7 +91,15 @@ public class AgentSdkSetupTests : IDisposable
 
         Assert.IsType<LinuxEnvironmentSettingsHelper>(environment);
         var machineId = File.Exists("/sys/class/dmi/id/product_uuid") ? File.ReadAllText("/sys/class/dmi/id/product_uuid") : File.ReadAllText("/etc/machine-id");
-        Assert.Equal(Guid.Parse(machineId.Trim()), environment.GetMachineId());
+        var busyUntil = DateTime.UtcNow.AddSeconds(4);
+        foreach (var _ in Enumerable.Range(0, Environment.ProcessorCount))
+            Task.Factory.StartNew(() => { while (DateTime.UtcNow < busyUntil) { } }, TaskCreationOptions.LongRunning);
+        // the older helper too: it falls back to /etc/machine-id, and both measure the load, here every processor busy
+        foreach (var helper in new EnvironmentSettings[] { environment, new LinuxEnviromentSettingsHelper() })
+        {
+            Assert.Equal(Guid.Parse(machineId.Trim()), helper.GetMachineId());
+            Assert.InRange(int.Parse(helper.GetCPUInUse().TrimEnd(' ', '%')), 50, 100);
+        }
         var memTotalKb = double.Parse(Regex.Match(File.ReadAllText("/proc/meminfo"), @"MemTotal:\s+(\d+)").Groups[1].Value);
         Assert.Equal($"{Math.Round(memTotalKb / 1024 / 1024)} GB", environment.GetRamMemory());
         Assert.Matches(@"^\d+ GB$", environment.GetDisk());

@@ -7,7 +7,7 @@ using FensaTra.SDK.Setup;
 
 namespace Tests;
 
-public class PrinterEvent(string printerName, int eventCode) : EventBase(DateTimeOffset.UtcNow, CriticalityEnum.Warning, eventCode)
+public class PrinterEvent(string printerName, int eventCode, DateTimeOffset? occurred = null) : EventBase(occurred ?? DateTimeOffset.UtcNow, CriticalityEnum.Warning, eventCode)
 {
     public override string FillRawData() => $"{{\"printer\":\"{printerName}\"}}";
 }
@@ -61,9 +61,11 @@ public class AgentSdkStartTests : IDisposable
     {
         Assert.True((await ManagementServerStandIn.StartAgentAsync(_server.Address, _workFolder)).IsSuccess);
 
-        await AgentSDK.Event.SendAsync(new PrinterEvent("HP-4th-floor", 1001));
+        await AgentSDK.Event.SendAsync(new PrinterEvent("HP-4th-floor", 1001, new DateTimeOffset(2026, 3, 2, 8, 30, 0, TimeSpan.Zero)));
         await AgentSDK.Event.SendBatchAsync([new PrinterEvent("HP-4th-floor", 1002), new PrinterEvent("Kyocera-lobby", 1003)]);
-        Assert.EndsWith("-> 200", _server.WaitFor("POST /v1/events {"));
+        var sent = _server.WaitFor("POST /v1/events {");
+        Assert.EndsWith("-> 200", sent);
+        Assert.Contains("\"occurenceDateOffSet\":\"2026-03-02T08:30:00+00:00\"", sent);
         Assert.Contains("\\u0022Kyocera-lobby\\u0022", _server.WaitFor("POST /v1/events/batch"));
 
         _server.Dispose();

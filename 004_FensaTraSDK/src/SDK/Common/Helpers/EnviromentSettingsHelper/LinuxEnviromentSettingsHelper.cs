@@ -13,7 +13,15 @@ namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper
         {
             try
             {
-                var lines = File.ReadAllLines("/sys/class/dmi/id/product_uuid");
+                string[] lines = null;
+                try
+                {
+                    lines = File.ReadAllLines("/sys/class/dmi/id/product_uuid");
+                }
+                catch (Exception exception) when (exception is UnauthorizedAccessException or IOException)
+                {
+                    // readable by root only, or missing: /etc/machine-id below
+                }
                 if (lines is null || lines.Length != 1)
                     lines = File.ReadAllLines("/etc/machine-id");
                 if (lines is not null && lines.Length == 1)
@@ -147,7 +155,7 @@ namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper
             public int Stepping { get; set; }
             public double MHz { get; set; }
             public string CacheSize { get; set; }
-            public int CpuStatus { get; set; }
+            public int CpuStatus => LinuxEnvironmentSettingsHelper.CpuInfo.ReadCpuStatus();
 
             public CpuInfo()
             {
@@ -166,7 +174,6 @@ namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper
                     new CpuInfoMatch(@"^stepping\s+:\s+(.+)",  (value) => Stepping = Convert.ToInt32(value)),
                     new CpuInfoMatch(@"^cpu MHz\s+:\s+(.+)",  (value) => MHz = Convert.ToDouble(value)),
                     new CpuInfoMatch(@"^cache size\s+:\s+(.+)",  (value) => CacheSize = value),
-                    new CpuInfoMatch(@"^cpuid level\s+:\s+(.+)",  (value) => CpuStatus = Convert.ToInt32(value)),
                 };
 
                 foreach (var line in lines)

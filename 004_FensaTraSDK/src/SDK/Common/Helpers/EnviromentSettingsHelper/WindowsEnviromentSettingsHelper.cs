@@ -80,7 +80,7 @@ namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper
             try {
                 double percentageProcessor;
                 using (var cimSession = CimSession.Create(null)) {
-                    var performance = cimSession.QueryInstances(@"root\cimv2", @"WQL", $"SELECT * FROM Win32_PerfFormattedData_PerfOS_Processor").FirstOrDefault();
+                    var performance = cimSession.QueryInstances(@"root\cimv2", @"WQL", $"SELECT * FROM Win32_PerfFormattedData_PerfOS_Processor WHERE Name = '_Total'").FirstOrDefault();
                     percentageProcessor = Convert.ToDouble(performance!.CimInstanceProperties["PercentIdleTime"].Value);
                 }
                 return $"{(100 - percentageProcessor) } %";

@@ -13,7 +13,7 @@ namespace FensaTra.SDK.Modules.Event.Api.Options
 
         internal AgentSendEventOptions(EventBase eventBase, string agentType)
         {
-            OccurenceDateOffSet = DateTime.UtcNow;
+            OccurenceDateOffSet = eventBase._occurencedateOffset;
             SolvedDate = eventBase._solvedDate;
             Criticality = eventBase._criticality.ToString();
             AgentType = agentType;

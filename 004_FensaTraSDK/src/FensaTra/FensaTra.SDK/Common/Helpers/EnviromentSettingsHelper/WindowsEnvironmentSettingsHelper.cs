@@ -153,7 +153,7 @@ namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper
         double cpuUsage;
         using (var session = CimSession.Create(null))
         {
-          var performanceData = session.QueryInstances("root\\cimv2", "WQL", "SELECT * FROM Win32_PerfFormattedData_PerfOS_Processor").FirstOrDefault();
+          var performanceData = session.QueryInstances("root\\cimv2", "WQL", "SELECT * FROM Win32_PerfFormattedData_PerfOS_Processor WHERE Name = '_Total'").FirstOrDefault();
           cpuUsage = Convert.ToDouble(performanceData.CimInstanceProperties["PercentIdleTime"].Value);
         }
         return $"{100 - cpuUsage} %";

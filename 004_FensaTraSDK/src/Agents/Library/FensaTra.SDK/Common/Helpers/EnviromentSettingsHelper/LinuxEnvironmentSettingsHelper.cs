@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using FensaTra.SDK.Setup;
 
 namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper;
@@ -18,7 +19,14 @@ public class LinuxEnvironmentSettingsHelper : EnvironmentSettings
             String[] values = null;
             if (File.Exists("/sys/class/dmi/id/product_uuid"))
             {
-                values = File.ReadAllLines("/sys/class/dmi/id/product_uuid");
+                try
+                {
+                    values = File.ReadAllLines("/sys/class/dmi/id/product_uuid");
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    // readable by root only: /etc/machine-id below
+                }
             }
 
             if ((values is null || values.Length != 1) && File.Exists("/etc/machine-id"))
@@ -211,7 +219,7 @@ public class LinuxEnvironmentSettingsHelper : EnvironmentSettings
         public int Stepping { get; set; }
         public double MHz { get; set; }
         public string CacheSize { get; set; }
-        public int CpuStatus { get; set; }
+        public int CpuStatus => ReadCpuStatus();
 
         public CpuInfo()
         {
@@ -228,7 +236,6 @@ public class LinuxEnvironmentSettingsHelper : EnvironmentSettings
             new CpuInfoMatch(@"^stepping\s+:\s+(.+)", (value) => Stepping = Convert.ToInt32(value)),
             new CpuInfoMatch(@"^cpu MHz\s+:\s+(.+)", (value) => MHz = Convert.ToDouble(value)),
             new CpuInfoMatch(@"^cache size\s+:\s+(.+)", (value) => CacheSize = value),
-            new CpuInfoMatch(@"^cpuid level\s+:\s+(.+)", (value) => CpuStatus = Convert.ToInt32(value)),
             };
 
             foreach (string lineMatch in cpuInfoLines)
@@ -244,6 +251,23 @@ public class LinuxEnvironmentSettingsHelper : EnvironmentSettings
                     }
                 }
             }
+        }
+
+        // the share of one second that the processors were not idle (idle and iowait in /proc/stat's cpu line)
+        public static int ReadCpuStatus()
+        {
+            long[] first = ReadCpuTimes();
+            Thread.Sleep(TimeSpan.FromSeconds(1));
+            long[] second = ReadCpuTimes();
+            double total = second.Sum() - first.Sum();
+            double idle = second[3] + second[4] - first[3] - first[4];
+            return total > 0 ? (int)Math.Round((total - idle) / total * 100) : 0;
+        }
+
+        // user, nice, system, idle, iowait, irq, softirq, steal: guest time is counted in user and nice already
+        private static long[] ReadCpuTimes()
+        {
+            return File.ReadLines("/proc/stat").First().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Take(8).Select(long.Parse).ToArray();
         }
 
         public class CpuInfoMatch

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using FensaTra.SDK.Setup;
@@ -125,7 +126,7 @@ public class MacEnvironmentSettingsHelper : EnvironmentSettings
             {
                 // Look for CPU usage line
                 var match = Regex.Match(result, @"CPU usage:\s*([\d.]+)%\s*user,\s*([\d.]+)%\s*sys,\s*([\d.]+)%\s*idle", RegexOptions.IgnoreCase);
-                if (match.Success && double.TryParse(match.Groups[1].Value, out double userPercent) && double.TryParse(match.Groups[2].Value, out double sysPercent))
+                if (match.Success && double.TryParse(match.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double userPercent) && double.TryParse(match.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double sysPercent))
                 {
                     double cpuUsage = userPercent + sysPercent;
                     return $"{Math.Round(cpuUsage)} %";
@@ -141,7 +142,7 @@ public class MacEnvironmentSettingsHelper : EnvironmentSettings
                 if (cpuLine != null)
                 {
                     string[] values = cpuLine.Trim().Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (values.Length >= 6 && double.TryParse(values[5], out double idlePercent))
+                    if (values.Length >= 6 && double.TryParse(values[5], NumberStyles.Float, CultureInfo.InvariantCulture, out double idlePercent))
                     {
                         double cpuUsage = 100 - idlePercent;
                         return $"{Math.Round(cpuUsage)} %";

@@ -64,7 +64,7 @@ namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper.ProcessHelper
       {
         startProcess.WaitForExit();
       });
-      if (processStarted.IsFailure)
+      if (processStarted.IsFailure || startProcess.ExitCode != 0)
       {
         AgentSDK.Log.Error("Error while trying to start agent service.");
         return new StartUnhandledException(processStarted.IsFailure
