@@ -128,7 +128,7 @@ public class AgentSdkCommandsTests : IDisposable
     {
         var state = Directory.CreateTempSubdirectory().FullName;
         var start = new ProcessStartInfo(Path.Combine(LinuxLiveUpdateTests.Repository, "stubs/systemd/private-root"),
-            [_workFolder, "dotnet", LinuxLiveUpdateTests.Example("004_FensaTraSDK/example", "FensaTra.SDK.Example.dll"), _server.Address, _workFolder])
+            [_workFolder, "dotnet", LinuxLiveUpdateTests.Example("FensaTra.SDK/example", "FensaTra.SDK.Example.dll"), _server.Address, _workFolder])
         { RedirectStandardInput = true, RedirectStandardOutput = true };
         start.Environment["SYSTEMD_STANDIN_STATE"] = state;
         using var agent = Process.Start(start)!;

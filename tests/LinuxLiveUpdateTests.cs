@@ -79,7 +79,7 @@ public class LinuxLiveUpdateTests : IClassFixture<SigningKeys>, IDisposable
         {
             // the update's gpg gets a home of its own, as root's would be, without the signing keys
             var home = Directory.CreateDirectory(Path.Combine(_folder, "gnupg"));
-            return Run(home.FullName, Path.Combine(Repository, "stubs/systemd/private-root"), Root, "dotnet", Example("006_lorviNiaLiveUpdate/example", "lorviNia.LiveUpdate.Example.dll"), package);
+            return Run(home.FullName, Path.Combine(Repository, "stubs/systemd/private-root"), Root, "dotnet", Example("lorviNia.LiveUpdate/example", "lorviNia.LiveUpdate.Example.dll"), package);
         }
         finally { Environment.SetEnvironmentVariable("SYSTEMD_STANDIN_STATE", null); }
     }
@@ -87,7 +87,7 @@ public class LinuxLiveUpdateTests : IClassFixture<SigningKeys>, IDisposable
     private bool AnythingRanThroughSystemd => Directory.Exists(State) && Directory.GetFiles(State).Length > 0;
 
     [Fact]
-    public void Signed_script_runs_through_systemd_with_the_proxy_credentials_that_003_encrypted()
+    public void Signed_script_runs_through_systemd_with_the_proxy_credentials_that_ProxyConfigureUtility_encrypted()
     {
         var key = CriptographyHelper.GenerateNewKey();
         Write("etc/orbix/data", key);

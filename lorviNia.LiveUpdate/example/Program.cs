@@ -4,7 +4,7 @@ using Microsoft.Extensions.Configuration;
 
 namespace lorviNia.LiveUpdate.Example
 {
-    // Updates a package the way the agent does, with the proxy or gateway that 002 and 003 wrote:
+    // Updates a package the way the agent does, with the proxy or gateway that torrelio-gateway-config and ProxyConfigureUtility wrote:
     // dotnet lorviNia.LiveUpdate.Example.dll PACKAGE_NAME
     public static class Program
     {

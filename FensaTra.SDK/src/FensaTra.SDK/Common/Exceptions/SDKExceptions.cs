@@ -2,7 +2,7 @@ using torrelio.SharedKernel.Exceptions;
 
 namespace FensaTra.SDK.Common.Exceptions;
 
-// The SDK's business exceptions: each takes the 005 category that fits, so its ErrorCode follows 005's rules.
+// The SDK's business exceptions: each takes the torrelio.SharedKernel category that fits, so its ErrorCode follows its rules.
 
 public class SetupNotCalledException : torrelio.SharedKernel.Exceptions.InvalidOperationException
 {

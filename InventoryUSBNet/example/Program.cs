@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 
 namespace InventoryUSBNet.Example
 {
-    // Reads a printer through InventoryUSBNet: dotnet run --project 001_PrinterPrivateInformation/example -- DEVICE_PATH
+    // Reads a printer through InventoryUSBNet: dotnet run --project InventoryUSBNet/example -- DEVICE_PATH
     public static class Program
     {
         public static void Main(string[] args)
