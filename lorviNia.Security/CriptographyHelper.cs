@@ -43,9 +43,9 @@ namespace lorviNia.Security
             }
         }
 
-        public static string Decrypt(string plainText, string key)
+        public static string Decrypt(string encryptedText, string key)
         {
-            if (string.IsNullOrWhiteSpace(plainText))
+            if (string.IsNullOrWhiteSpace(encryptedText))
             {
                 return string.Empty;
             }
@@ -59,7 +59,7 @@ namespace lorviNia.Security
                 aesInstance.Mode = CipherMode.CBC;
                 aesInstance.Key = Convert.FromBase64String(key);
 
-                byte[] bytesData = Convert.FromBase64String(plainText);
+                byte[] bytesData = Convert.FromBase64String(encryptedText);
                 string decodeString = _encoding.GetString(bytesData);
 
                 Dictionary<string, string> cipherObject = JsonSerializer.Deserialize<Dictionary<string, string>>(decodeString)!;
