@@ -10,8 +10,8 @@ namespace lorviNia.LiveUpdate
 {
     public static class LinuxLiveUpdate
     {
-        private const string GPG_KEY = $"/usr/share/keyrings/torrelio.public";
-        private const string APT_GET = $"/usr/bin/apt-get";
+        private const string GPG_KEY = "/usr/share/keyrings/torrelio.public";
+        private const string APT_GET = "/usr/bin/apt-get";
 
         public static void Update(IConfiguration configuration, string packageName)
         {

@@ -62,15 +62,15 @@ namespace lorviNia.LiveUpdate
                         throw new Exception("Error getting systemd-run exit code while updating. Exit code is null");
                     }
 
-                    var regex = System.Text.RegularExpressions.Regex.Match(exitCodeLine, @"^.*=([0-9]+)$", System.Text.RegularExpressions.RegexOptions.ECMAScript);
+                    var match = System.Text.RegularExpressions.Regex.Match(exitCodeLine, @"^.*=([0-9]+)$", System.Text.RegularExpressions.RegexOptions.ECMAScript);
 
-                    if (!regex.Success)
+                    if (!match.Success)
                     {
                         throw new Exception($"Error getting systemd-run exit code while updating. Unknown exit code");
                     }
 
 
-                    var exitCode = Int32.Parse(regex.Groups[1].ToString());
+                    var exitCode = Int32.Parse(match.Groups[1].ToString());
                     if (exitCode != 0)
                     {
                         throw new Exception($"Update script failed. Error code: {exitCode}");

@@ -34,16 +34,16 @@ namespace lorviNia.LiveUpdate
                 pFile = fileInfo,
             };
 
-            var voidPtr = trustData.MarshalToPtr(Marshal.AllocHGlobal, out var cb);
+            var trustDataPtr = trustData.MarshalToPtr(Marshal.AllocHGlobal, out _);
 
-            var result = WinVerifyTrust(HWND.NULL, WINTRUST_ACTION_GENERIC_VERIFY_V2, voidPtr);
-            var retVer = ParseVerifyTrustResult(result, out errorMessage);
+            var result = WinVerifyTrust(HWND.NULL, WINTRUST_ACTION_GENERIC_VERIFY_V2, trustDataPtr);
+            var isSigned = ParseVerifyTrustResult(result, out errorMessage);
 
             trustData.dwStateAction = WTD_STATEACTION.WTD_STATEACTION_CLOSE;
-            voidPtr = trustData.MarshalToPtr(Marshal.AllocHGlobal, out _);
-            WinVerifyTrust(HWND.NULL, WINTRUST_ACTION_GENERIC_VERIFY_V2, voidPtr);
+            trustDataPtr = trustData.MarshalToPtr(Marshal.AllocHGlobal, out _);
+            WinVerifyTrust(HWND.NULL, WINTRUST_ACTION_GENERIC_VERIFY_V2, trustDataPtr);
 
-            return retVer;
+            return isSigned;
         }
 
         private static bool ParseVerifyTrustResult(Win32Error lStatus, out string errorMessage)
@@ -52,7 +52,7 @@ namespace lorviNia.LiveUpdate
             {
                 return (int)h switch
                 {
-                    -2146762751 or -2146762749 or -2146762496 => "The file is not signed.",
+                    HRESULT.TRUST_E_PROVIDER_UNKNOWN or HRESULT.TRUST_E_SUBJECT_FORM_UNKNOWN or HRESULT.TRUST_E_NOSIGNATURE => "The file is not signed.",
                     _ => "TRUST_E_NOSIGNATURE - An unknown error occurred trying to verify the signature of the file.",
                 };
             }
@@ -71,16 +71,15 @@ namespace lorviNia.LiveUpdate
                 return false;
             }
 
-            string s = (int)lStatus.ToHRESULT() switch
+            errorMessage = (int)lStatus.ToHRESULT() switch
             {
-                -2146762748 /*0x800B0004*/ => "The signature is present, but not trusted.",
-                -2146869232 /*0x80096010*/ => "The signature is present, but invalid.",
-                -2146762496 /* 0x800B0100 */ => GetNoSignatureError(lStatus.ToHRESULT()),
-                -2146762479 /*0x800B0111*/ => "The signature is present, but specifically disallowed.",
-                -2146885594 /* 0x80092026 */ => "CRYPT_E_SECURITY_SETTINGS - The hash representing the subject or the publisher wasn't explicitly trusted by the admin and admin policy has disabled user trust. No signature, publisher or timestamp errors.",
+                HRESULT.TRUST_E_SUBJECT_NOT_TRUSTED => "The signature is present, but not trusted.",
+                HRESULT.TRUST_E_BAD_DIGEST => "The signature is present, but invalid.",
+                HRESULT.TRUST_E_NOSIGNATURE => GetNoSignatureError(lStatus.ToHRESULT()),
+                HRESULT.TRUST_E_EXPLICIT_DISTRUST => "The signature is present, but specifically disallowed.",
+                HRESULT.CRYPT_E_SECURITY_SETTINGS => "CRYPT_E_SECURITY_SETTINGS - The hash representing the subject or the publisher wasn't explicitly trusted by the admin and admin policy has disabled user trust. No signature, publisher or timestamp errors.",
                 _ => $"Error is: {lStatus}",
             };
-            errorMessage = s;
             return false;
         }
     }
