@@ -102,9 +102,7 @@ namespace FensaTra.SDK.Common.Helpers {
 
         public virtual System.Collections.Generic.List<IPAddress> GetIpAddress() {
             try {
-                var IpAddress = NetworkAdaptersHelper.NetworkAdapter.IPAddress;
-
-                return IpAddress;
+                return NetworkAdaptersHelper.NetworkAdapter.IPAddress;
             } catch (Exception exception) {
                 AgentSDK.Log.Error(exception, "Failed to retrieve the network IP address.");
                 return new System.Collections.Generic.List<IPAddress>();
@@ -113,9 +111,7 @@ namespace FensaTra.SDK.Common.Helpers {
 
         public virtual System.Collections.Generic.List<string> GetMacAddress() {
             try {
-                var macAddress = NetworkAdaptersHelper.NetworkAdapter.MacAddress;
-
-                return macAddress;
+                return NetworkAdaptersHelper.NetworkAdapter.MacAddress;
             } catch (Exception exception) {
                 AgentSDK.Log.Error(exception, "Failed to retrieve the mac address.");
                 return new System.Collections.Generic.List<string>();

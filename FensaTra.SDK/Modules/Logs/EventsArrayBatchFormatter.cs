@@ -24,17 +24,17 @@ public class EventsArrayBatchFormatter : IBatchFormatter
             throw new ArgumentNullException("output");
         }
 
-        if (logEvents.Any<string>())
+        if (logEvents.Any())
         {
             output.Write("{\"events\":[");
-            string text = string.Empty;
+            string delimiter = string.Empty;
             foreach (string item in logEvents)
             {
                 if (!string.IsNullOrWhiteSpace(item))
                 {
-                    output.Write(text);
+                    output.Write(delimiter);
                     output.Write(item);
-                    text = ",";
+                    delimiter = ",";
                 }
             }
 

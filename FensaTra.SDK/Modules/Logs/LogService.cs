@@ -132,17 +132,17 @@ internal class LogService : Common.ISuspendable
 
     private ILogger GetLogger(LoggerConfiguration configuration)
     {
-        var builder = configuration.CreateLogger();
+        var logger = configuration.CreateLogger();
 
         if (_logger == null)
         {
-            _logger = new SerilogProvider(builder);
+            _logger = new SerilogProvider(logger);
         }
         else
         {
             _logger.Dispose();
-            _logger = new SerilogProvider(builder);
-        };
+            _logger = new SerilogProvider(logger);
+        }
 
         return _logger;
     }

@@ -35,11 +35,10 @@ namespace FensaTra.SDK.Modules.Logs
         /// <returns>The configured LoggerConfiguration instance.</returns>
         public static LoggerConfiguration WithSinkHttp(this LoggerConfiguration configuration, Uri url, string tenantName, long bufferFileSizeLimitBytes, int retainedBufferFileCountLimit, string workPath, IHttpClientFactory httpClientFactory)
         {
-            var _url = url.ToString();
             var customHttpClient = new CustomHttpClient(tenantName, httpClientFactory);
 
             configuration.WriteTo.DurableHttpUsingFileSizeRolledBuffers(
-                requestUri: _url,
+                requestUri: url.ToString(),
                 bufferBaseFileName: workPath + "/buffer/serilog-es-buffer",
                 bufferFileSizeLimitBytes: bufferFileSizeLimitBytes,
                 retainedBufferFileCountLimit: retainedBufferFileCountLimit,
@@ -63,7 +62,7 @@ namespace FensaTra.SDK.Modules.Logs
         /// <returns>The configured LoggerConfiguration instance.</returns>
         public static LoggerConfiguration WithSinkFile(this LoggerConfiguration configuration, long fileSizeLimitBytes, int retainedFileCountLimit, string path)
         {
-            configuration.WriteTo.File(path: @path + "/logs/agent-logs-.txt",
+            configuration.WriteTo.File(path: path + "/logs/agent-logs-.txt",
                 restrictedToMinimumLevel: Serilog.Events.LogEventLevel.Verbose,
                 outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
                 fileSizeLimitBytes: fileSizeLimitBytes,

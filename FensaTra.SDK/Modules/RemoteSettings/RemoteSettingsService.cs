@@ -128,12 +128,11 @@ internal class RemoteSettingsService
             AgentSDK.Log.Information("Attempting to retrieve Remote Settings...");
 
             var response = await _serverApi.RemoteSettings.GetSettings();
-            ApiResponse<SDKRemoteSettings> performanceSettings = response;
 
-            if (!performanceSettings.Success)
+            if (!response.Success)
             {
                 AgentSDK.Log.Error("Error trying to retrieve remote settings on Agent API.");
-                foreach (var error in performanceSettings.Errors)
+                foreach (var error in response.Errors)
                 {
                     if (error.ErrorMessage == "Invalid Client, this client may have been removed")
                         return new InvalidClientException("Invalid Client, this client may have been removed");
@@ -159,7 +158,7 @@ internal class RemoteSettingsService
             {
                 AgentSDK.Log.Debug("Remote settings updated successfully");
 
-                return performanceSettings.Data;
+                return response.Data;
             }
         }
 

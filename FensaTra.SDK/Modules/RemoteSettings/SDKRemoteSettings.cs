@@ -44,7 +44,7 @@ public class SDKRemoteSettings
     public void SetMonitoringDefaultValues()
     {
         this.HeartBeatFrequencyInMinutes = DefaultValues.HeartBeatFrequencyInMinutes;
-        this.BufferEventsFrequencyInMinutes = 240;
+        this.BufferEventsFrequencyInMinutes = DefaultValues.BufferEventsFrequencyInMinutes;
     }
 
     private static class DefaultValues

@@ -25,7 +25,7 @@ namespace FensaTra.SDK.Agent.Logs.Listeners
 
                 var result = EnvironmentSettings.Instance.RestartService(serviceName);
                 if (result.IsFailure)
-                    AgentSDK.Log.Error("Failed to restart service {ServiceName}: {ErrorMessage}", serviceName, ((Exception)result.Failure).Message);
+                    AgentSDK.Log.Error("Failed to restart service {ServiceName}: {ErrorMessage}", serviceName, result.Failure.Message);
 
                 await _apiAgent.SendHeartbeat();
             });

@@ -51,10 +51,10 @@ namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper
                     result = process.StandardOutput.ReadToEnd();
                 }
 
-                var stringIndex = result.Split('\n');
+                var lines = result.Split('\n');
                 
-                var totalMenLine = stringIndex.ToList().Find(l => l.ToLower().Contains("memtotal:"));
-                var freeMenLine = stringIndex.ToList().Find(l => l.ToLower().Contains("memfree:"));
+                var totalMenLine = lines.ToList().Find(l => l.ToLower().Contains("memtotal:"));
+                var freeMenLine = lines.ToList().Find(l => l.ToLower().Contains("memfree:"));
 
                 var totalMemClean = ParseLineMemoryString(totalMenLine);
                 var freeMemClean = ParseLineMemoryString(freeMenLine);
@@ -104,17 +104,15 @@ namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper
             var firstIndex = lineMemory.IndexOf(" ") + 1;
             var lastIndex = lineMemory.LastIndexOf(" ");
 
-            var valueClean = Convert.ToDouble(lineMemory.Substring(firstIndex, lastIndex - firstIndex).Trim());
-
-            return valueClean;
+            return Convert.ToDouble(lineMemory.Substring(firstIndex, lastIndex - firstIndex).Trim());
         }
 
         public override string GetCPUInUse()
         {
             try
             {
-                var stat1 = new CpuInfo();
-                return $"{stat1.CpuStatus} %";
+                var cpuInfo = new CpuInfo();
+                return $"{cpuInfo.CpuStatus} %";
             }
             catch
             {

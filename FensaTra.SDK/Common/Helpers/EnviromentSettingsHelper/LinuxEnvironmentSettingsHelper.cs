@@ -157,7 +157,7 @@ public class LinuxEnvironmentSettingsHelper : EnvironmentSettings
 
                     var outputBuilder = new StringBuilder();
 
-                    var processProps = new Process
+                    using (var process = new Process
                     {
                         StartInfo = new ProcessStartInfo
                         {
@@ -168,20 +168,18 @@ public class LinuxEnvironmentSettingsHelper : EnvironmentSettings
                             RedirectStandardInput = true,
                             UseShellExecute = false
                         }
-                    };
-
-                    using (var process = processProps)
+                    })
                     {
                         process.Start();
                         outputBuilder.Append(process.StandardOutput.ReadToEnd());
                     }
 
-                    var re = new Regex(@"^\s*?Serial\s*?:\s*?\b(?<serial>[0-9a-fA-F]+)\b", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Multiline);
-                    var matches = re.Match(outputBuilder.ToString());
+                    var serialRegex = new Regex(@"^\s*?Serial\s*?:\s*?\b(?<serial>[0-9a-fA-F]+)\b", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                    var match = serialRegex.Match(outputBuilder.ToString());
 
-                    if (matches.Success)
+                    if (match.Success)
                     {
-                        return matches.Groups["serial"].Value;
+                        return match.Groups["serial"].Value;
                     }
 
                     break;

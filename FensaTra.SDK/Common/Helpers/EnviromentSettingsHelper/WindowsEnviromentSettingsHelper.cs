@@ -78,12 +78,12 @@ namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper
 
         public override string GetCPUInUse() {
             try {
-                double percentageProcessor;
+                double percentIdleTime;
                 using (var cimSession = CimSession.Create(null)) {
                     var performance = cimSession.QueryInstances(@"root\cimv2", @"WQL", $"SELECT * FROM Win32_PerfFormattedData_PerfOS_Processor WHERE Name = '_Total'").FirstOrDefault();
-                    percentageProcessor = Convert.ToDouble(performance!.CimInstanceProperties["PercentIdleTime"].Value);
+                    percentIdleTime = Convert.ToDouble(performance!.CimInstanceProperties["PercentIdleTime"].Value);
                 }
-                return $"{(100 - percentageProcessor) } %";
+                return $"{(100 - percentIdleTime) } %";
             } catch (Exception exception) {
                 AgentSDK.Log.Error(exception, "Failed to retrieve the amount of CPU in use");
                 return "Unknown";

@@ -81,10 +81,10 @@ namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper
     }
     private static Guid GetMachineGuidByRegistry()
     {
-      var rv = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
+      var registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
       try
       {
-        using var localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, rv);
+        using var localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
         using var cryptographyKey = localMachineKey.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography", false);
         return Guid.Parse(cryptographyKey.GetValue("MachineGuid").ToString());
       }
@@ -110,8 +110,8 @@ namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper
         try
         {
           AgentSDK.Log.Error(e, $"Failed to get serial number. Trying to get serial number from registry.");
-          using var myKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
-          return myKey?.GetValue("ProductId")?.ToString() ?? string.Empty;
+          using var currentVersionKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+          return currentVersionKey?.GetValue("ProductId")?.ToString() ?? string.Empty;
         }
         catch (Exception ex)
         {
@@ -135,9 +135,9 @@ namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper
           totalVisibleMemory = Convert.ToDouble(sysInfo.CimInstanceProperties["TotalVisibleMemorySize"].Value);
         }
 
-        var percentFree = ((totalVisibleMemory - availableMemory) / totalVisibleMemory) * 100;
+        var percentInUse = ((totalVisibleMemory - availableMemory) / totalVisibleMemory) * 100;
 
-        return $"{Math.Round(percentFree)} %";
+        return $"{Math.Round(percentInUse)} %";
       }
       catch (Exception e)
       {
@@ -150,13 +150,13 @@ namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper
     {
       try
       {
-        double cpuUsage;
+        double percentIdleTime;
         using (var session = CimSession.Create(null))
         {
           var performanceData = session.QueryInstances("root\\cimv2", "WQL", "SELECT * FROM Win32_PerfFormattedData_PerfOS_Processor WHERE Name = '_Total'").FirstOrDefault();
-          cpuUsage = Convert.ToDouble(performanceData.CimInstanceProperties["PercentIdleTime"].Value);
+          percentIdleTime = Convert.ToDouble(performanceData.CimInstanceProperties["PercentIdleTime"].Value);
         }
-        return $"{100 - cpuUsage} %";
+        return $"{100 - percentIdleTime} %";
       }
       catch (Exception e)
       {

@@ -241,8 +241,8 @@ namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper
     {
       try
       {
-        using var myKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
-        return myKey?.GetValue("ProductId")?.ToString();
+        using var currentVersionKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+        return currentVersionKey?.GetValue("ProductId")?.ToString();
       }
       catch (Exception e)
       {
@@ -262,9 +262,9 @@ namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper
           double availableMemory = memStatus.ullAvailPhys / (1024.0); // Convert to KB
           double totalVisibleMemory = memStatus.ullTotalPhys / (1024.0); // Convert to KB
 
-          var percentFree = ((totalVisibleMemory - availableMemory) / totalVisibleMemory) * 100;
+          var percentInUse = ((totalVisibleMemory - availableMemory) / totalVisibleMemory) * 100;
 
-          return $"{Math.Round(percentFree)} %";
+          return $"{Math.Round(percentInUse)} %";
         }
       }
       catch (Exception e)
