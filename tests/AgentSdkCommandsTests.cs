@@ -1,13 +1,16 @@
 using System.Diagnostics;
 using System.Net;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using FensaTra.SDK;
 using FensaTra.SDK.Common.Base;
 using FensaTra.SDK.Common.Base.FileCache;
+using FensaTra.SDK.Common.WebSocket;
 using FensaTra.SDK.Modules.Agent.Models;
 using FensaTra.SDK.Modules.Agent.Tasks;
 using FensaTra.SDK.Modules.Event.Api.Options;
 using FensaTra.SDK.Modules.LiveUpdate;
+using FensaTra.SDK.Modules.Logs.Model;
 using FensaTra.SDK.Modules.RemoteSettings;
 using FensaTra.SDK.Setup;
 
@@ -49,12 +52,25 @@ public class AgentSdkCommandsTests : IDisposable
 
         _server.WaitFor("Spooler queue depth 2");
         Assert.DoesNotContain("Spooler queue depth 1", _server.Output);
+
+        // an update that finds no settings held, as after Reset, still applies
+        Assert.True(AgentSDK.Instance.Reset().IsSuccess);
+        FileCacheManager.Get<SDKRemoteSettings>(true);
+        Assert.True(Container.RemoteSettingsService.UpdateLogRemoteSettings(true, LoggingLevelEnum.Information, 10, 1000).IsSuccess);
     }
 
     [Fact]
     public async Task AgentHasBeenRemoved_suspends_the_agent_once_the_server_marks_it_removed()
     {
-        var token = await StartAsync();
+        // a start that fails with the server down is tried again later
+        var down = true;
+        var failed = await ManagementServerStandIn.StartAgentAsync(_server.Address, _workFolder, options => options.SetHttpClientFactory(new AnsweringFactory(request =>
+            down && request.RequestUri!.AbsolutePath == "/v1/agentservices/settings" ? new HttpResponseMessage(HttpStatusCode.ServiceUnavailable) : null)));
+        Assert.IsType<FensaTra.SDK.Common.Exceptions.ServiceUnavailableException>(failed.Failure);
+        down = false;
+        typeof(AgentSDK).GetField("_lastStartCall", BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, DateTime.MinValue);
+        var token = (await AgentSDK.Instance.StartAsync("tenant-a", "organization-a")).Success;
+        _server.WaitFor($"hub: agent connected {token}");
         await SendAsync("AgentHasBeenRemoved");
         _server.WaitFor("{ListenerName} has been called");
         Assert.Equal(2, _server.Requests("GET /v1/agentservices/settings").Length);
@@ -63,6 +79,8 @@ public class AgentSdkCommandsTests : IDisposable
         await _server.OperatorAsync($"operator/agents/{token}/settings", new { removed = true });
         await SendAsync("AgentHasBeenRemoved");
         _server.WaitFor($"hub: agent disconnected {token}");
+        var logFile = Directory.GetFiles(Path.Combine(_workFolder, "logs")).Single();
+        for (var waited = 0; waited < 100 && !File.ReadAllText(logFile).Contains("by the AgentHasBeenRemovedListener"); waited++) await Task.Delay(100);
         await AgentSDK.Event.SendAsync(new PrinterEvent("HP-4th-floor", 1001));
         AgentSDK.Log.Warning("Printer {PrinterName} is low on toner", "HP-4th-floor");
         AgentSDK.Log.Error("Printer {PrinterName} is offline", "HP-4th-floor");
@@ -70,9 +88,10 @@ public class AgentSdkCommandsTests : IDisposable
 
         Assert.Empty(_server.Requests("POST /v1/events"));
         Assert.DoesNotContain("is offline", _server.Output);
-        var log = File.ReadAllText(Directory.GetFiles(Path.Combine(_workFolder, "logs")).Single());
+        var log = File.ReadAllText(logFile);
         Assert.Contains("[ERR] Printer HP-4th-floor is offline", log);
         Assert.False(log.Contains("low on toner"), log);
+        Assert.Contains("by the AgentHasBeenRemovedListener", log); // its handler ran to the end, once
     }
 
     [Fact]
@@ -99,10 +118,16 @@ public class AgentSdkCommandsTests : IDisposable
         await UpdateAsync("2.0.0", 1);
         Assert.Equal([$"{_workFolder}/updates/printer-agent-2.0.0.zip: package 2.0.0"], updates);
 
+        // a bare file name is saved in the current folder
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "printer-agent-2.1.0.zip"), "package 2.1.0");
+        liveUpdate!.FilePathFactory = (name, version) => $"{name}-{version}-saved.zip";
+        await UpdateAsync("2.1.0", 2);
+        Assert.Equal("printer-agent-2.1.0-saved.zip: package 2.1.0", updates.Last());
+
         var ownPackage = Path.Combine(_workFolder, "own.zip");
         File.WriteAllText(ownPackage, "downloaded by the agent");
         liveUpdate!.OnDownloadCallback = info => Task.FromResult(ownPackage);
-        await UpdateAsync("3.0.0", 2);
+        await UpdateAsync("3.0.0", 3);
         Assert.Equal($"{ownPackage}: downloaded by the agent", updates.Last());
         Assert.Empty(_server.Requests("GET /v1/liveupdates/packages/printer-agent/3.0.0"));
     }
@@ -112,9 +137,9 @@ public class AgentSdkCommandsTests : IDisposable
     {
         var withParameter = new TaskCompletionSource<object>();
         var withoutParameter = new TaskCompletionSource();
-        await StartAsync(options => options.AddGenericListeners(
-            new GenericListenerParams("PrintTestPage", parameter => withParameter.SetResult(parameter)),
-            new GenericListenerParams("Ping", () => withoutParameter.SetResult())));
+        await StartAsync(options => options
+            .AddGenericListeners(new GenericListenerParams("PrintTestPage", parameter => withParameter.SetResult(parameter)))
+            .AddGenericListeners(new GenericListenerParams("Ping", () => withoutParameter.SetResult())));
 
         await SendAsync("PrintTestPage", new { copies = 2 });
         await SendAsync("Ping");
@@ -182,19 +207,21 @@ public class AgentSdkCommandsTests : IDisposable
         Container.EventBuffer.WriteBufferFile(new AgentSendEventOptions(new PrinterEvent("HP-4th-floor", 1001), "PrinterAgent"));
         Container.EventBuffer.WriteBufferFile(new AgentSendEventOptions(new PrinterEvent("Kyocera-lobby", 1002), "PrinterAgent"));
         var buffer = Path.Combine(_workFolder, "events");
+        var truncated = Path.Combine(buffer, "truncated.txt");
+        File.WriteAllText(truncated, "{\"eventCode\":10");
 
         using (var task = new SendEventBufferTask(Container.EventBuffer, Container.FileService, Container.ServerApi, TimeSpan.FromMinutes(30)))
             await Tick(task);
 
         Assert.Equal(30, FileCacheManager.Get<SDKRemoteSettings>(true).Success.BufferEventsFrequencyInMinutes);
         Assert.Contains("Kyocera-lobby", Assert.Single(_server.Requests("POST /v1/events/batch")));
-        Assert.Empty(Directory.GetFiles(buffer));
+        Assert.Equal([truncated], Directory.GetFiles(buffer));
 
         _server.Dispose();
         Container.EventBuffer.WriteBufferFile(new AgentSendEventOptions(new PrinterEvent("HP-4th-floor", 1003), "PrinterAgent"));
         using (var task = new SendEventBufferTask(Container.EventBuffer, Container.FileService, Container.ServerApi, TimeSpan.FromMinutes(30)))
             await Tick(task);
-        Assert.Single(Directory.GetFiles(buffer));
+        Assert.Equal(2, Directory.GetFiles(buffer).Length);
     }
 
     [Fact]
@@ -213,6 +240,19 @@ public class AgentSdkCommandsTests : IDisposable
         Assert.Equal(2, _server.Requests("GET /v1/agentservices/settings").Length);
         newServer.WaitFor("hub: agent connected");
         newServer.WaitFor("is low on toner");
+    }
+
+    [Fact]
+    public async Task A_stopped_hub_connection_is_not_tried_again()
+    {
+        await ManagementServerStandIn.StartAgentAsync(_server.Address, _workFolder, options => options.SetHttpClientFactory(new AnsweringFactory(request => request.RequestUri!.AbsolutePath != "/v1/endpoints" ? null
+            : new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent($"{{\"sdkApiEndPoint\":\"{_server.Address}/\",\"logsApiEndPoint\":\"{_server.Address}/\",\"signalRApiEndpoint\":\"http://127.0.0.1:9/\"}}") })));
+        _server.WaitFor("An instability occurred");
+
+        await WebSocketExtension.StopConnectionAsync();
+        await Task.Delay(TimeSpan.FromSeconds(35)); // the next try would come 30 seconds after the first
+
+        Assert.Single(Regex.Matches(_server.Output, "\"RenderedMessage\":\"An instability occurred"));
     }
 
     public void Dispose()

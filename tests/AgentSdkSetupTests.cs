@@ -49,7 +49,7 @@ public class AgentSdkSetupTests : IDisposable
         { o => o.SetAgentDisplayName(""), typeof(NullOrEmptyException) },
         { o => o.SetIdentityScopes(null!), typeof(NullOrEmptyException) },
         { o => o.SetServiceName("printer/agent"), typeof(torrelio.SharedKernel.Exceptions.ArgumentException) },
-        { o => o.SetVersion("one"), typeof(torrelio.SharedKernel.Exceptions.ArgumentException) },
+        { o => o.SetVersion("release 1.2.3"), typeof(torrelio.SharedKernel.Exceptions.ArgumentException) },
         { o => o.SetLoggingFileConfig(2 * 1024 * 1024, retainedFileCountLimit: 5001), typeof(OutOfRangeException) },
         { o => o.SetLoggingFileConfig(1024 * 1024 - 1), typeof(OutOfRangeException) },
         { o => o.SetWorkFolder("/proc/version/agent"), typeof(torrelio.SharedKernel.Exceptions.IOException) },

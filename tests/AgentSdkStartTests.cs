@@ -37,11 +37,14 @@ public class AgentSdkStartTests : IDisposable
     [Fact]
     public async Task Start_registers_the_agent_and_reaches_every_route_then_Reset_makes_it_register_again()
     {
-        var result = await ManagementServerStandIn.StartAgentAsync(_server.Address, _workFolder, options => options.SetWorkFolder(_workFolder));
+        var result = await ManagementServerStandIn.StartAgentAsync(_server.Address, _workFolder, options => options.SetWorkFolder(_workFolder).ParentToken = "");
         Assert.True(result.IsSuccess, result.IsFailure ? result.Failure.ToString() : null);
 
         Assert.Equal(result.Success, AgentSDK.Instance.GetAgentToken().Success);
         Assert.Contains("\"tenantName\":\"tenant-a\"", _server.WaitFor("POST /v1/auth"));
+        // an empty parent token is sent as none
+        Assert.Contains("\"parentToken\":null", _server.WaitFor("POST /v1/auth"));
+        Assert.Contains("\"parentToken\":null", _server.WaitFor("PUT /v1/agentservices {"));
         foreach (var request in new[] { "GET /v1/endpoints  -> 200", "GET /v1/agentservices/settings  -> 200", "PUT /v1/agentservices {", $"hub: agent connected {result.Success}", "POST /v1/loggings" })
             _server.WaitFor(request);
         Assert.Equal(["sdk-auth-settings", "sdk-remote-settings"], Directory.GetFiles(SettingsFolder).Select(Path.GetFileName).Order());

@@ -226,6 +226,7 @@ public class AgentSDK
             return bootLoggerResult.Failure;
         }
 
+        _container.RemoteSettingsService.AgentWasRemoved -= WhenAgentIsRemoved;
         _container.RemoteSettingsService.AgentWasRemoved += WhenAgentIsRemoved;
         var remoteSettingsResult = await _container.RemoteSettingsService.DownloadRemoteSettingsAsync();
         if (remoteSettingsResult.IsFailure)

@@ -126,7 +126,7 @@ public class AgentSDKOptions
     if (validateServiceNameResult.IsFailure)
       return validateServiceNameResult.Failure;
 
-    var validateVersionResult = Version.ValidateByRegex("(\\d+)\\.(\\d+)\\.(\\d+)");
+    var validateVersionResult = Version.ValidateByRegex("^(\\d+)\\.(\\d+)\\.(\\d+)$");
     if (validateVersionResult.IsFailure)
       return validateVersionResult.Failure;
 
@@ -401,7 +401,7 @@ public class AgentSDKOptions
 
   public AgentSDKOptions AddGenericListeners(params GenericListenerParams[] genericListenerParams)
   {
-    GenericListenersParams = new List<GenericListenerParams>();
+    GenericListenersParams ??= new List<GenericListenerParams>();
     GenericListenersParams.AddRange(genericListenerParams);
 
     return this;

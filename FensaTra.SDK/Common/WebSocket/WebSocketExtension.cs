@@ -8,6 +8,7 @@ using FensaTra.SDK.Common.Helpers;
 using FensaTra.SDK.Setup;
 using Polly;
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace FensaTra.SDK.Common.WebSocket
@@ -15,6 +16,7 @@ namespace FensaTra.SDK.Common.WebSocket
     internal static class WebSocketExtension
     {
         private static HubConnection? _hubConnection;
+        private static CancellationTokenSource? _openConnectionCancellation;
 
         public static WebSocketConfigurator UseSignalR(this WebSocketConfigurator webSocketConfigurator, SDKConfigurator configuration, Action<ListenerHelper> listenerHelperAction)
         {
@@ -46,6 +48,7 @@ namespace FensaTra.SDK.Common.WebSocket
 
         public static async Task StopConnectionAsync()
         {
+            _openConnectionCancellation?.Cancel();
             if (_hubConnection is not null)
             {
                 try
@@ -62,6 +65,8 @@ namespace FensaTra.SDK.Common.WebSocket
         private static async Task OpenConnectionWithPolly(this HubConnection hubConnection, int intervalReconnectInSeconds = 30)
         {
             _hubConnection = hubConnection;
+            _openConnectionCancellation = new CancellationTokenSource();
+            var cancellationToken = _openConnectionCancellation.Token;
 
             _hubConnection.Reconnected += _ =>
             {
@@ -103,19 +108,19 @@ namespace FensaTra.SDK.Common.WebSocket
                 {
                     AgentSDK.Log.Warning("An instability occurred when establishing a connection to SignalR. A new attempt to connect will be made in a few moments: {@ErrorMessage}", exception.Message);
                 })
-            .ExecuteAsync(async () =>
+            .ExecuteAsync(async token =>
             {
-                await TryOpenConnection();
-            });
+                await TryOpenConnection(token);
+            }, cancellationToken);
         }
 
-        private static async Task TryOpenConnection()
+        private static async Task TryOpenConnection(CancellationToken cancellationToken)
         {
             if (_hubConnection!.State == HubConnectionState.Disconnected)
             {
                 AgentSDK.Log.Information("Trying to connect to SignalR server with status {state}", Enum.GetName(typeof(HubConnectionState), _hubConnection.State));
 
-                await _hubConnection.StartAsync();
+                await _hubConnection.StartAsync(cancellationToken);
                 AgentSDK.Log.Information("SignalR connection established");
             }
         }

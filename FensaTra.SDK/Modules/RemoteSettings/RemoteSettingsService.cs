@@ -88,7 +88,7 @@ internal class RemoteSettingsService
         if (fileCacheCallback.IsFailure)
             return fileCacheCallback.Failure;
         
-        var remoteSettings = fileCacheCallback.Success;
+        var remoteSettings = fileCacheCallback.Success ?? new SDKRemoteSettings();
         remoteSettings.Level = logLevel;
         remoteSettings.IsEnabled = logIsEnable;
         remoteSettings.MaximumDepth = maximumDepth;
@@ -192,7 +192,7 @@ internal class RemoteSettingsService
             return resultLogsApiCallBack.Failure;
         }
             
-        var resultHubCallBack = HandleHubApiEndPoint(callback.Data.SignalRApiEndpoint);
+        var resultHubCallBack = await HandleHubApiEndPoint(callback.Data.SignalRApiEndpoint);
         if (resultHubCallBack.IsFailure)
         {
             AgentSDK.Log.Error(resultHubCallBack.Failure, "Failed to retrieve endpoint server addresses for SignalR api.");
@@ -232,7 +232,7 @@ internal class RemoteSettingsService
         return Unit.Successful;
     }
     
-    private Result<BusinessException, Unit> HandleHubApiEndPoint(string signalRApiEndpoint)
+    private async Task<Result<BusinessException, Unit>> HandleHubApiEndPoint(string signalRApiEndpoint)
     {
         var oldSignalRApiEndpoint = _configurator.SignalRUri;
         
@@ -248,14 +248,13 @@ internal class RemoteSettingsService
             {
                 try
                 {
-                    _webSocketConfigurator.RestartConnectionAsync(_configurator);
+                    await _webSocketConfigurator.RestartConnectionAsync(_configurator);
+                    AgentSDK.Log.Information("SignalR instance has been updated because the SignalR Url has been changed to {signalrUri}", _configurator.SignalRUri);
                 }
                 catch (Exception exception)
                 {
                     AgentSDK.Log.Error(exception, "Failed to restart SignalR connection");
                 }
-
-                AgentSDK.Log.Information("SignalR instance has been updated because the SignalR Url has been changed to {signalrUri}", _configurator.SignalRUri);
             }
         }
 

@@ -54,7 +54,7 @@ namespace FensaTra.SDK.Common.Helpers.EnviromentSettingsHelper
                 var lines = result.Split('\n');
                 
                 var totalMenLine = lines.ToList().Find(l => l.ToLower().Contains("memtotal:"));
-                var freeMenLine = lines.ToList().Find(l => l.ToLower().Contains("memfree:"));
+                var freeMenLine = lines.ToList().Find(l => l.ToLower().Contains("memavailable:"));
 
                 var totalMemClean = ParseLineMemoryString(totalMenLine);
                 var freeMemClean = ParseLineMemoryString(freeMenLine);

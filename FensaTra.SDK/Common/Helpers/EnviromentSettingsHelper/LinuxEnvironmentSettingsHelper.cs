@@ -67,7 +67,7 @@ public class LinuxEnvironmentSettingsHelper : EnvironmentSettings
             string[] lines = result.Split('\n');
 
             var totalRam = lines.ToList().Find((l) => l.ToLower().Contains("memtotal:"));
-            var ramFree = lines.ToList().Find((l) => l.ToLower().Contains("memfree:"));
+            var ramFree = lines.ToList().Find((l) => l.ToLower().Contains("memavailable:"));
 
             double numTotal = ParseLineMemoryString(totalRam!);
             double numFree = ParseLineMemoryString(ramFree!);

@@ -66,7 +66,14 @@ namespace FensaTra.SDK.Modules.Event.Buffer
                         return resultGetFileData.Failure;
                     }
 
-                    events.Add(file, JsonSerializer.Deserialize<AgentSendEventOptions>(resultGetFileData.Success, JsonSerializerOptions.Web));
+                    var resultDeserialize = Result.Run(() => JsonSerializer.Deserialize<AgentSendEventOptions>(resultGetFileData.Success, JsonSerializerOptions.Web));
+                    if (resultDeserialize.IsFailure)
+                    {
+                        AgentSDK.Log.Error(resultDeserialize.Failure, "Failed to read the event from file: {0}", file);
+                        continue;
+                    }
+
+                    events.Add(file, resultDeserialize.Success);
                 }
             }
 

@@ -40,7 +40,7 @@ internal class LiveUpdateService
         var downloadingResult = await _serverApi.LiveUpdate.DownloadPackageAsync(packageInfo.PackageName, packageInfo.PackageVersion);
         if (downloadingResult.IsFailure)
             return downloadingResult.Failure;
-        var package = downloadingResult.Success;
+        using var package = downloadingResult.Success;
         var filePath = _configuration.FilePathFactory(packageInfo.PackageName, packageInfo.PackageVersion);
         try
         {
@@ -87,7 +87,7 @@ internal class LiveUpdateService
     private async Task SaveStreamToFile(Stream package, string filePath)
     {
         string directory = Path.GetDirectoryName(filePath);
-        if (!Directory.Exists(directory))
+        if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
         {
             Directory.CreateDirectory(directory);
         }

@@ -56,8 +56,9 @@ internal class AgentRegisterOptions
     {
         if (string.IsNullOrEmpty(parentToken))
             ParentToken = null;
+        else
+            ParentToken = parentToken;
 
-        ParentToken = parentToken;
         return this;
     }
 

@@ -28,8 +28,9 @@ internal class AgentUpdateInformationsOptions
     {
         if (string.IsNullOrEmpty(parentToken))
             ParentToken = null;
+        else
+            ParentToken = parentToken;
 
-        ParentToken = parentToken;
         return this;
     }
 
