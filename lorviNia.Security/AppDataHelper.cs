@@ -38,6 +38,7 @@ namespace lorviNia.Security
                 Console.WriteLine("Error: couldn't get key from " + filePath);
                 Console.WriteLine($"Reason: {e}");
                 Console.ResetColor();
+                throw;
             }
             return result;
         }

@@ -14,7 +14,7 @@ namespace lorviNia.Security
         {
             try
             {
-                Aes aesInstance = Aes.Create();
+                using Aes aesInstance = Aes.Create();
                 aesInstance.KeySize = 256;
                 aesInstance.BlockSize = 128;
                 aesInstance.Padding = PaddingMode.PKCS7;
@@ -22,7 +22,7 @@ namespace lorviNia.Security
                 aesInstance.Key = Convert.FromBase64String(key);
                 aesInstance.GenerateIV();
 
-                ICryptoTransform encryptor = aesInstance.CreateEncryptor(aesInstance.Key, aesInstance.IV);
+                using ICryptoTransform encryptor = aesInstance.CreateEncryptor(aesInstance.Key, aesInstance.IV);
 
                 byte[] plainTextBytes = _encoding.GetBytes(plainText);
                 string cipherText = Convert.ToBase64String(encryptor.TransformFinalBlock(plainTextBytes, 0, plainTextBytes.Length));
@@ -52,7 +52,7 @@ namespace lorviNia.Security
 
             try
             {
-                Aes aesInstance = Aes.Create();
+                using Aes aesInstance = Aes.Create();
                 aesInstance.KeySize = 256;
                 aesInstance.BlockSize = 128;
                 aesInstance.Padding = PaddingMode.PKCS7;
@@ -73,7 +73,7 @@ namespace lorviNia.Security
 
                 aesInstance.IV = Convert.FromBase64String(cipherObject["iv"]);
 
-                ICryptoTransform decryptor = aesInstance.CreateDecryptor(aesInstance.Key, aesInstance.IV);
+                using ICryptoTransform decryptor = aesInstance.CreateDecryptor(aesInstance.Key, aesInstance.IV);
                 byte[] cipherText = Convert.FromBase64String(cipherObject["value"]);
 
                 return _encoding.GetString(decryptor.TransformFinalBlock(cipherText, 0, cipherText.Length));
@@ -86,7 +86,7 @@ namespace lorviNia.Security
 
         public static string GenerateNewKey()
         {
-            Aes aesInstance = Aes.Create();
+            using Aes aesInstance = Aes.Create();
             aesInstance.KeySize = 256;
             aesInstance.BlockSize = 128;
             aesInstance.Padding = PaddingMode.PKCS7;

@@ -41,10 +41,10 @@ public class SecurityTests
     }
 
     [Fact]
-    public void GetAppDatakey_returns_the_key_file_or_empty_when_it_is_missing()
+    public void GetAppDatakey_returns_the_key_file_and_fails_when_it_is_missing()
     {
         using var _ = new SharedSettings();
-        Assert.Equal("", AppDataHelper.GetAppDatakey());
+        Assert.Throws<FileNotFoundException>(AppDataHelper.GetAppDatakey);
 
         File.WriteAllText(AppDataHelper.EncryptionKeysPath, "a-key");
         Assert.Equal("a-key", AppDataHelper.GetAppDatakey());
