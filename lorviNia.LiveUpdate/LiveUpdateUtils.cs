@@ -205,6 +205,7 @@ namespace lorviNia.LiveUpdate
 
             if (!OperatingSystem.IsWindows())
             {
+                errorMessage = "Running the installer is only supported on Windows.";
                 return false;
             }
 

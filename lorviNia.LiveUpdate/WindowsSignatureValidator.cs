@@ -39,8 +39,9 @@ namespace lorviNia.LiveUpdate
             var result = WinVerifyTrust(HWND.NULL, WINTRUST_ACTION_GENERIC_VERIFY_V2, trustDataPtr);
             var isSigned = ParseVerifyTrustResult(result, out errorMessage);
 
+            trustData = Marshal.PtrToStructure<WINTRUST_DATA>(trustDataPtr);
             trustData.dwStateAction = WTD_STATEACTION.WTD_STATEACTION_CLOSE;
-            trustDataPtr = trustData.MarshalToPtr(Marshal.AllocHGlobal, out _);
+            Marshal.StructureToPtr(trustData, trustDataPtr, false);
             WinVerifyTrust(HWND.NULL, WINTRUST_ACTION_GENERIC_VERIFY_V2, trustDataPtr);
 
             return isSigned;

@@ -32,7 +32,7 @@ public class LiveUpdateUtilsTests : IDisposable
 
         // an installer is found, but only Windows runs installers
         Assert.False(utils.Execute(Package(utils, "1.2.0", "setup/agent.exe"), out error));
-        Assert.StartsWith("\nThe download and extract folders were cleaned", error);
+        Assert.StartsWith("Running the installer is only supported on Windows.\nThe download and extract folders were cleaned", error);
         Assert.False(File.Exists(UpdateInfo));
         Assert.False(Directory.Exists(Path.Combine(_workFolder, "LiveUpdatePackages")));
     }
