@@ -41,9 +41,10 @@ public class AgentSdkStartTests : IDisposable
         Assert.True(result.IsSuccess, result.IsFailure ? result.Failure.ToString() : null);
 
         Assert.Equal(result.Success, AgentSDK.Instance.GetAgentToken().Success);
-        Assert.Contains("\"tenantName\":\"tenant-a\"", _server.WaitFor("POST /v1/auth"));
+        var registration = _server.WaitFor("POST /v1/auth");
+        Assert.Contains("\"tenantName\":\"tenant-a\"", registration);
         // an empty parent token is sent as none
-        Assert.Contains("\"parentToken\":null", _server.WaitFor("POST /v1/auth"));
+        Assert.Contains("\"parentToken\":null", registration);
         Assert.Contains("\"parentToken\":null", _server.WaitFor("PUT /v1/agentservices {"));
         foreach (var request in new[] { "GET /v1/endpoints  -> 200", "GET /v1/agentservices/settings  -> 200", "PUT /v1/agentservices {", $"hub: agent connected {result.Success}", "POST /v1/loggings" })
             _server.WaitFor(request);
